@@ -13,19 +13,6 @@ using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
-public sealed class AuthUser {
-    public string id;
-    public string username;
-}
-
-/// <summary>
-/// Status carries an HTTP-style code; 401 is what GetUser treats as signed out.
-/// </summary>
-sealed class AuthFailure : Exception {
-    public readonly int Status;
-    public AuthFailure(int status, string message) : base(message) { Status = status; }
-}
-
 /// <summary>
 /// Small typed client for the server-owned login/session contract. Session
 /// operations and package downloads are serialized through one gate; every

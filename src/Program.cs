@@ -130,7 +130,22 @@ public sealed class OnlineUpdates {
 
 public class AuthUser { public string id { get; set; } public string username { get; set; } public string role { get; set; } public string notice { get; set; } }
 public class AuthReply { public string token { get; set; } public AuthUser user { get; set; } public string code { get; set; } }
+/// <summary>
+/// Status carries an HTTP-style code; 401 is what GetUser treats as signed out.
+/// </summary>
 public class AuthFailure : Exception {
   public int Status { get; private set; }
   public AuthFailure(int status, string message) : base(message) { Status = status; }
+}
+
+static class Program {
+  /// <summary>The running build: its assembly version, with no manifest and no package.</summary>
+  internal static readonly ReleaseIdentity Running = new ReleaseIdentity(typeof(Program).Assembly.GetName().Version);
+
+  [STAThread]
+  static void Main() {
+    Application.EnableVisualStyles();
+    using (var auth = new AuthSession())
+      Application.Run(new LauncherWindow(auth, new OnlineUpdates(Running)));
+  }
 }
