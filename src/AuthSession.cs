@@ -151,8 +151,9 @@ public sealed class AuthSession : IDisposable {
     public bool HasSession { get { return token != null; } }
 
     public AuthSession() {
-        // The loopback exception is only for local integration/regression tests.
-        const string configuredOrigin = "https://auth.example/";
+        // The loopback exception is only for local integration/regression tests. PLUM_AUTH_ORIGIN
+        // points the launcher at another server, such as the stand-in in stubs/AuthServer.
+        var configuredOrigin = Environment.GetEnvironmentVariable("PLUM_AUTH_ORIGIN") ?? "https://auth.example/";
         // Every early return leaves client and sessionPath null, so Configured is false and
         // nothing is restored.
         if (string.IsNullOrWhiteSpace(configuredOrigin)) return;
