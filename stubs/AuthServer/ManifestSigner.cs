@@ -1,3 +1,4 @@
+// Part of the stand-in server (stubs/AuthServer): the publisher's side of the update manifest.
 using System;
 using System.Text;
 using System.Web.Script.Serialization;
