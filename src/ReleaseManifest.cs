@@ -27,18 +27,19 @@ public sealed class ReleaseIdentity {
 /// size}, "signature": base64 of the 64-byte r‖s ECDSA P-256 signature over the payload's bytes}.
 /// </summary>
 public static class ReleaseManifest {
+  const string Malformed = "The update manifest is malformed.";
   sealed class Envelope { public string payload { get; set; } public string signature { get; set; } }
   sealed class Payload { public string version { get; set; } public long issued { get; set; } public string sha256 { get; set; } public long size { get; set; } }
 
   public static ReleaseIdentity Parse(string text, string publicKey) {
     try {
-      if (text == null || Encoding.UTF8.GetByteCount(text) > 4096) throw new InvalidDataException("The update manifest is malformed.");
+      if (text == null || Encoding.UTF8.GetByteCount(text) > 4096) throw new InvalidDataException(Malformed);
       var serializer = new JavaScriptSerializer { MaxJsonLength = 4096, RecursionLimit = 4 };
       var envelope = serializer.Deserialize<Envelope>(text);
       var payload = Convert.FromBase64String(envelope.payload);
       var signature = Convert.FromBase64String(envelope.signature);
       var key = Convert.FromBase64String(publicKey);
-      if (key.Length != 64 || signature.Length != 64) throw new InvalidDataException("The update manifest is malformed.");
+      if (key.Length != 64 || signature.Length != 64) throw new InvalidDataException(Malformed);
       // Mono has no ECDsa, so BouncyCastle verifies on every platform alike.
       var curve = NistNamedCurves.GetByName("P-256");
       var point = new byte[65];
@@ -52,9 +53,9 @@ public static class ReleaseManifest {
       Version version;
       if (!Version.TryParse(fields.version, out version) || fields.issued < 0 || fields.size <= 0
           || !Regex.IsMatch(fields.sha256 ?? "", "^[a-f0-9]{64}$"))
-        throw new InvalidDataException("The update manifest is malformed.");
+        throw new InvalidDataException(Malformed);
       return new ReleaseIdentity(version, fields.issued, fields.sha256, fields.size, text);
     } catch (InvalidDataException) { throw; }
-    catch (Exception) { throw new InvalidDataException("The update manifest is malformed."); }
+    catch (Exception) { throw new InvalidDataException(Malformed); }
   }
 }

@@ -80,8 +80,9 @@ public sealed class AuthServer : IDisposable {
     var route = request.HttpMethod + " " + request.Url.AbsolutePath;
     var device = request.Headers["X-Bradaza-HWID"];
     var bearer = request.Headers["Authorization"] ?? "";
-    Account account = null;
-    if (bearer.StartsWith("Bearer ")) tokens.TryGetValue(bearer.Substring(7), out account);
+    var presented = bearer.StartsWith("Bearer ") ? bearer.Substring(7) : "";
+    Account account;
+    tokens.TryGetValue(presented, out account);
     var package = Regex.Match(route, "^GET /v1/packages/([a-f0-9]{64})[.]exe$");
     if (route == "POST /v1/login") {
       var body = json.Deserialize<Dictionary<string, object>>(new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd());
@@ -103,7 +104,7 @@ public sealed class AuthServer : IDisposable {
       else if (account.Device != device) Reply(response, 403, new { code = "HWID_MISMATCH" });
       else Reply(response, 200, new { user = User(account) });
     } else if (route == "POST /v1/logout") {
-      if (bearer.StartsWith("Bearer ")) tokens.Remove(bearer.Substring(7));
+      tokens.Remove(presented);
       Save();
       Reply(response, 200, new { });
     } else if (route == "GET /v1/latest") {
