@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Management;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;

@@ -1,15 +1,8 @@
 using System;
-using System.Drawing.Printing;
 using System.IO;
-using System.Management;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
 
 public sealed class OnlineUpdates {
   const string DefaultKey = "Lm2eoWoY1/KnySZ06P31SO2Ssnc7B9XmSmq7E9pqfZlUD+NJsQK7UoAqo9zl933mZ6Ri6l+l41O6wWEDg7la3w==";
